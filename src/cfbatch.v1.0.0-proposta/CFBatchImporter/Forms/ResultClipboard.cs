@@ -1,0 +1,7 @@
+namespace CFBatchImporter.Forms
+{
+    internal interface IResultClipboard
+    {
+        void SetText(string text);
+    }
+}

@@ -173,7 +173,7 @@ internal sealed class BatchExecutionCoordinator
                 terminal = true; operationFailure = result; failure = result?.ForOperation(operation); SetStage(ZoneExecutionStage.Persisting);
                 try { store.PersistTerminal(zone.FileName, nameservers, failure); }
                 catch (Exception) { backend.Context.Invalidate(); return End(ExecutionRunState.PersistenceFailed, ExecutionStopReason.PersistenceFailure); }
-                persisted = true; finished++; SetStage(failure is null ? ZoneExecutionStage.Succeeded : ZoneExecutionStage.Failed);
+                persisted = true; finished++; SetStage(failure is null ? ZoneExecutionStage.Success : ZoneExecutionStage.Failed);
                 if (result is not null && !result.CanContinue) { backend.Context.Invalidate(); return End(ExecutionRunState.Stopped, ExecutionStopReason.SessionFailure); }
                 if (StopRequested) return End(ExecutionRunState.Stopped, ExecutionStopReason.User);
             }

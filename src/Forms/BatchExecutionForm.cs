@@ -92,7 +92,7 @@ namespace CFBatchImporter.Forms
             this.confirmStart = confirmStart;
             this.coordinator=coordinator ?? throw new ArgumentNullException("coordinator");
             authorization = coordinator.PreparedAuthorization;
-            if (authorization == null || coordinator.Progress.RunState != ExecutionRunState.NotStarted) throw new ArgumentException("Il coordinator deve fornire un piano preparato prima dell'apertura.","coordinator");
+            if (authorization == null || coordinator.Progress.RunState != ExecutionRunState.Ready) throw new ArgumentException("Il coordinator deve fornire un piano preparato prima dell'apertura.","coordinator");
             ViewState=new ExecutionViewState(coordinator.Plan); ViewState.Apply(coordinator.Progress);
             ConfirmationText = "Account: " + accountDisplayName + " — ID: " + coordinator.AccountId + "\r\n" +
                 "Zone pianificate: " + coordinator.Plan.Count + "\r\n\r\n" +

@@ -1,6 +1,6 @@
 using System.Windows.Forms;
 using CFBatchImporter.Execution;
-using CFBatchImporter.Reporting;
+using CFBatchImporter.Results;
 
 namespace CFBatchImporter.Forms
 {

@@ -18,8 +18,8 @@ namespace CFBatchImporter.Cloudflare
 
     internal sealed class CloudflareApiException : Exception
     {
-        public CloudflareApiException(CloudflareFailureKind failureKind, int? apiErrorCode, HttpStatusCode? httpStatusCode = null)
-            : base("The Cloudflare request failed.") { FailureKind = failureKind; ApiErrorCode = apiErrorCode; HttpStatusCode = httpStatusCode; }
+        public CloudflareApiException(CloudflareFailureKind failureKind, int? apiErrorCode = null, HttpStatusCode? statusCode = null)
+            : base("The Cloudflare request failed.") { FailureKind = failureKind; ApiErrorCode = apiErrorCode; HttpStatusCode = statusCode; }
         public CloudflareFailureKind FailureKind { get; private set; }
         public int? ApiErrorCode { get; private set; }
         public HttpStatusCode? HttpStatusCode { get; private set; }

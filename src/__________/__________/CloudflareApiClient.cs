@@ -290,7 +290,7 @@ namespace CFBatchImporter.Cloudflare
                         response.StatusCode == HttpStatusCode.Unauthorized ||
                         response.StatusCode == HttpStatusCode.Forbidden
                             ? CloudflareFailureKind.Authentication
-                            : CloudflareFailureKind.Service,
+                            : CloudflareFailureKind.Api,
                         null,
                         response.StatusCode);
                 }
@@ -302,7 +302,7 @@ namespace CFBatchImporter.Cloudflare
                     response.StatusCode == HttpStatusCode.Unauthorized ||
                     response.StatusCode == HttpStatusCode.Forbidden
                         ? CloudflareFailureKind.Authentication
-                        : CloudflareFailureKind.Service,
+                        : CloudflareFailureKind.Api,
                     GetFirstErrorCode(envelope),
                     response.StatusCode);
             }

@@ -197,6 +197,22 @@ namespace CFBatchImporter.State
                 catch(UnauthorizedAccessException) {}
             }
         }
+        public static void Replace(string path,StateDocument document)
+        {
+            // The complete new file is first published under a random temp name
+            // in the same folder, then swapped in place of the current one.
+            string temp=Path.Combine(Path.GetDirectoryName(path),
+                ".CFBatchImporter-"+Guid.NewGuid().ToString("N")+".tmp");
+            try {
+                CreateNew(temp,document);
+                File.Replace(temp,path,null);
+            }
+            finally
+            {
+                try {File.Delete(temp);} catch(IOException) {}
+                catch(UnauthorizedAccessException) {}
+            }
+        }
     }
     internal sealed class StateFailure
     {

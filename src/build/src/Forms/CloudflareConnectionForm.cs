@@ -178,7 +178,7 @@ namespace CFBatchImporter.Forms
             {
                 if (closed || version != accountVersion) return;
                 ClearZones();
-                if (exception.FailureKind == CloudflareFailureKind.Credential) InvalidateConnection();
+                if (exception.FailureKind == CloudflareFailureKind.Authentication) InvalidateConnection();
                 messageText.Text = CloudflareErrorMessages.GetMessage(exception);
             }
             catch (Exception)
@@ -294,7 +294,7 @@ namespace CFBatchImporter.Forms
                 var coordinator = new BatchExecutionCoordinator(new BatchStateStore(BatchStatePath), executionBackend, new ImportRateLimiter(new ExecutionClock()));
                 var progress = await coordinator.PreparePlanAsync(authorization);
                 if (closed || version != accountVersion) return;
-                if (progress.RunState != ExecutionRunState.NotStarted)
+                if (progress.RunState != ExecutionRunState.Ready)
                 {
                     ClearRemoteCheck();
                     checkMessage.Text = progress.Message;

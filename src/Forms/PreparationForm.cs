@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using CFBatchImporter.Cloudflare;
 using CFBatchImporter.Preparation;
 
 namespace CFBatchImporter.Forms
@@ -13,6 +14,7 @@ namespace CFBatchImporter.Forms
         private readonly Button openButton = Button("OpenFolder", "Apri cartella");
         private readonly Button prepareButton = Button("PrepareBatch", "Prepara batch");
         private readonly Button newButton = Button("NewPreparation", "Nuova preparazione");
+        private readonly Button connectButton = Button("OpenConnection", "Connessione Cloudflare");
         private readonly DataGridView zones = FormLayout.Grid("PreparationZones", "File", "Dominio", "Dimensione", "SHA-256", "Analisi", "Stato");
         private readonly DataGridView records = FormLayout.Grid("PreviewRecords", "Nome", "TTL", "Tipo", "Dati");
         private readonly TextBox message = FormLayout.ReadOnlyText("PreparationMessage", "");
@@ -27,7 +29,7 @@ namespace CFBatchImporter.Forms
             root.RowStyles.Add(new RowStyle(SizeType.Absolute, 40)); root.RowStyles.Add(new RowStyle(SizeType.Percent, 55));
             root.RowStyles.Add(new RowStyle(SizeType.Percent, 45)); root.RowStyles.Add(new RowStyle(SizeType.Absolute, 110));
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill };
-            buttons.Controls.AddRange(new Control[] { openButton, prepareButton, newButton });
+            buttons.Controls.AddRange(new Control[] { openButton, prepareButton, newButton, connectButton });
             root.Controls.Add(buttons, 0, 0); root.Controls.Add(zones, 0, 1); root.Controls.Add(records, 0, 2);
             message.Multiline = true; message.ScrollBars = ScrollBars.Vertical; root.Controls.Add(message, 0, 3);
             Controls.Add(root);
@@ -38,6 +40,7 @@ namespace CFBatchImporter.Forms
             };
             prepareButton.Click += (s, e) => PrepareBatch();
             newButton.Click += (s, e) => NewPreparation();
+            connectButton.Click += (s, e) => OpenConnection();
             zones.SelectionChanged += (s, e) => ShowRecords();
             Render();
         }
@@ -61,6 +64,21 @@ namespace CFBatchImporter.Forms
             session = null; Render();
         }
 
+        internal void OpenConnection()
+        {
+            if (session == null || session.Stage != PreparationStage.Prepared) return;
+            CloudflareExecutionHandoff handoff;
+            using (var connection = new CloudflareConnectionForm(session.StatePath)) { connection.ShowDialog(this); handoff = connection.ExecutionHandoff; }
+            if (handoff == null) return;
+            using (handoff)
+            using (var execution = new BatchExecutionForm(handoff.Coordinator, handoff.AccountDisplayName))
+            {
+                execution.ResultsRequested += path => { using (var results = new ResultViewForm(path)) results.ShowDialog(execution); };
+                execution.ExecutionFinished += async () => { string folder = session.Folder; session = null; await OpenFolderAsync(folder); };
+                execution.ShowDialog(this);
+            }
+        }
+
         private void Render()
         {
             zones.Rows.Clear();
@@ -71,6 +89,7 @@ namespace CFBatchImporter.Forms
             openButton.Enabled = session == null && !analyzing;
             prepareButton.Enabled = session != null && session.CanPrepare;
             newButton.Enabled = session != null;
+            connectButton.Enabled = session != null && session.Stage == PreparationStage.Prepared;
         }
 
         private void ShowRecords()

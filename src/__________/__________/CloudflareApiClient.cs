@@ -35,7 +35,7 @@ namespace CFBatchImporter.Cloudflare
         internal CloudflareApiClient(HttpMessageHandler handler)
         {
             httpClient = new HttpClient(handler);
-            httpClient.BaseAddress = new Uri(ApiBaseUrl, UriKind.Absolute);
+            httpClient.BaseAddress = new Uri(Environment.GetEnvironmentVariable("CFBATCHIMPORTER_API_BASE_URL") ?? ApiBaseUrl, UriKind.Absolute);
             httpClient.Timeout = TimeSpan.FromSeconds(30);
             jsonSerializer = new JavaScriptSerializer();
         }

@@ -52,7 +52,7 @@ namespace CFBatchImporter.Tests
         {
             var cloudflare = new FakeCloudflare();
             cloudflare.ImportFailures["alfa.test"] = (HttpStatusCode.BadRequest, 1004);
-            var (statePath, end) = await RunAsync(cloudflare, "alfa.test", "beta.test");
+            var (statePath, end) = await RunAsync(cloudflare, null, "alfa.test", "beta.test");
             Assert.Equal(ExecutionRunState.Completed, end.RunState);
             Assert.Equal(new[] { "Failed", "Success" }, StateFile.ReadDocument(statePath).Zones.Select(z => z.Status));
             string json = File.ReadAllText(statePath);
@@ -66,14 +66,34 @@ namespace CFBatchImporter.Tests
         {
             var cloudflare = new FakeCloudflare();
             cloudflare.CreateFailures["beta.test"] = (HttpStatusCode.Unauthorized, 10000);
-            var (statePath, end) = await RunAsync(cloudflare, "alfa.test", "beta.test", "gamma.test");
+            var (statePath, end) = await RunAsync(cloudflare, null, "alfa.test", "beta.test", "gamma.test");
             Assert.Equal(ExecutionRunState.Stopped, end.RunState);
             Assert.Equal(ExecutionStopReason.SessionFailure, end.StopReason);
             Assert.Equal(new[] { "Success", "Failed", "NotProcessed" }, StateFile.ReadDocument(statePath).Zones.Select(z => z.Status));
             Assert.Contains("\"scope\": \"Session\"", File.ReadAllText(statePath));
         }
 
-        private static async Task<(string, ExecutionProgress)> RunAsync(FakeCloudflare cloudflare, params string[] domains)
+        [Fact]
+        public async Task AStopDuringAnImportEndsAfterThatZoneIsSaved()
+        {
+            var (statePath, end) = await RunAsync(new FakeCloudflare(), coordinator => coordinator.ProgressChanged += (s, progress) =>
+                { if (progress.Stage == ZoneExecutionStage.Importing) coordinator.RequestStop(); }, "alfa.test", "beta.test");
+            Assert.Equal(ExecutionRunState.Stopped, end.RunState);
+            Assert.Equal(ExecutionStopReason.User, end.StopReason);
+            Assert.Equal(new[] { "Success", "NotProcessed" }, StateFile.ReadDocument(statePath).Zones.Select(z => z.Status));
+        }
+
+        [Fact]
+        public async Task AStateFileChangedDuringTheRunIsNeverOverwritten()
+        {
+            var (statePath, end) = await RunAsync(new FakeCloudflare(), coordinator => coordinator.ProgressChanged += (s, progress) =>
+                { if (progress.Stage == ZoneExecutionStage.Creating && progress.RunState == ExecutionRunState.Running) File.AppendAllText(coordinator.BatchStatePath, " "); }, "alfa.test");
+            Assert.Equal(ExecutionStopReason.LocalValidation, end.StopReason);
+            Assert.EndsWith("} ", File.ReadAllText(statePath));
+            Assert.Null(StateFile.ReadDocument(statePath).AccountBindingSha256);
+        }
+
+        private static async Task<(string, ExecutionProgress)> RunAsync(FakeCloudflare cloudflare, System.Action<BatchExecutionCoordinator> beforeRun, params string[] domains)
         {
             string statePath = TestFiles.PreparedState(domains);
             var client = new CloudflareApiClient(cloudflare);
@@ -82,6 +102,7 @@ namespace CFBatchImporter.Tests
             var authorization = await RemoteZoneCheck.AuthorizeExecutionAsync(statePath, backend, null, CancellationToken.None);
             var coordinator = new BatchExecutionCoordinator(new BatchStateStore(statePath), backend, new ImportRateLimiter(new ExecutionClock()));
             Assert.Equal(ExecutionRunState.Ready, (await coordinator.PreparePlanAsync(authorization)).RunState);
+            beforeRun?.Invoke(coordinator);
             return (statePath, await coordinator.RunAsync(authorization));
         }
     }

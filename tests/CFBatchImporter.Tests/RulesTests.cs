@@ -48,6 +48,23 @@ namespace CFBatchImporter.Tests
         }
 
         [Theory]
+        [InlineData("Authentication", 403, "Authorization", "Cloudflare", "Explicit")]
+        [InlineData("Api", 429, "RateLimit", "Cloudflare", "Explicit")]
+        [InlineData("Api", 503, "Server", "Cloudflare", "Unknown")]
+        [InlineData("Api", 400, "SessionRejected", "Cloudflare", "Explicit")]
+        [InlineData("Timeout", null, "Timeout", "External", "Unknown")]
+        [InlineData(null, null, "Unexpected", "External", "Unknown")]
+        public void ARemoteFailureIsStoredWithItsKindSourceAndCertainty(string? failureKind, int? status, string kind, string source, string certainty)
+        {
+            Exception exception = failureKind == null ? new InvalidOperationException()
+                : new CloudflareApiException((CloudflareFailureKind)Enum.Parse(typeof(CloudflareFailureKind), failureKind), 7, (HttpStatusCode?)status);
+            var failure = RemoteFailure.FromException(exception);
+            var stored = failure.ForOperation("ImportZoneFile");
+            Assert.Equal((kind, source, certainty, "Session"), (stored.Kind, stored.Source, stored.Certainty, stored.Scope));
+            Assert.False(failure.CanContinue);
+        }
+
+        [Theory]
         [InlineData("\"schemaVersion\":2", "\"schemaVersion\":1", "Schema 1 non supportato")]
         [InlineData("\"NotProcessed\"", "\"Done\"", "non validi per lo schema 2")]
         public void StateDocumentRefusesAnOldSchemaAndAChangedField(string field, string changed, string message)

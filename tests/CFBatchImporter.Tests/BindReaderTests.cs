@@ -19,6 +19,16 @@ namespace CFBatchImporter.Tests
                 result.Records.Select(r => r.Name + " " + r.Type + " " + r.Ttl + " " + r.Data));
         }
 
+        [Fact]
+        public void ReadsRelativeNamesUnderTheRootOrigin()
+        {
+            // The form that BIND itself writes a dynamic zone in.
+            string text = "$ORIGIN .\n$TTL 3600\t; 1 hour\nexample.com\t\tIN SOA\tns1.example.com. admin.example.com. 1 2 3 4 5\n\t\t\tNS\tns1.example.com.\n$ORIGIN example.com.\nwww\t\t\tA\t192.0.2.1\n";
+            var result = new ExportBindPreviewReader().Read(Encoding.UTF8.GetBytes(text));
+            Assert.Equal("example.com", result.ZoneName);
+            Assert.Equal(new[] { "example.com", "example.com", "www.example.com" }, result.Records.Select(r => r.Name));
+        }
+
         [Theory]
         [InlineData("a.test. 300 IN A 192.0.2.1\n", null, "né un record SOA")]
         [InlineData("$ORIGIN a.test.\n@ IN SOA ns1 admin 1 2 3 4 5\n@ IN SOA ns1 admin 1 2 3 4 5\n", 3, "più di un record SOA")]

@@ -154,7 +154,7 @@ namespace CFBatchImporter.Forms
             }
             if (closed) return;
             if (ExecutionFinished != null) ExecutionFinished();
-            try { var r = await Task.Run(delegate { return LorsaZaNameserverResult.Read(BatchStatePath); }); if(!closed) results.Enabled = r.Success>0 || ViewState.Progress.RunState==ExecutionRunState.Completed; } catch(Exception) {}
+            try { var r = await Task.Run(delegate { return NameserverResult.Read(BatchStatePath); }); if(!closed) results.Enabled = r.Success>0 || ViewState.Progress.RunState==ExecutionRunState.Completed; } catch(Exception) {}
             if(!closed && ViewState.Progress.RunState==ExecutionRunState.Completed && ResultsRequested!=null) ResultsRequested(BatchStatePath);
         }
 

@@ -13,7 +13,7 @@ namespace CFBatchImporter.Forms
     internal sealed class ResultViewForm : Form
     {
         private readonly IResultClipboard clipboard;
-        private readonly LorsaZaNameserverResult result;
+        private readonly NameserverResult result;
         private readonly DataGridView grid = FormLayout.Grid("ResultRows", "Dominio", "Nameserver");
         private readonly TextBox summary = FormLayout.ReadOnlyText("ResultSummary", "");
         private readonly Button copyButton = new Button { Name = "CopyResults", Text = "Copia", AutoSize = true, Enabled = false };
@@ -31,7 +31,7 @@ namespace CFBatchImporter.Forms
             root.Controls.Add(grid, 0, 0); root.Controls.Add(summary, 0, 1); root.Controls.Add(copyButton, 0, 2);
             Controls.Add(root);
             copyButton.Click += (s, e) => CopyResults();
-            try { result = LorsaZaNameserverResult.Read(statePath); }
+            try { result = NameserverResult.Read(statePath); }
             catch (Exception exception) { summary.Text = exception.Message; return; }
             foreach (var row in result.Rows) grid.Rows.Add(row.Domain, row.DisplayNameservers);
             summary.Text = "Success: " + result.Success + "    Failed: " + result.Failed + "    NotProcessed: " + result.NotProcessed
@@ -42,7 +42,7 @@ namespace CFBatchImporter.Forms
 
         internal void CopyResults()
         {
-            if (result != null && result.Rows.Count > 0) clipboard.SetText(LorsaZaNameserverFormatter.FormatRows(result.Rows));
+            if (result != null && result.Rows.Count > 0) clipboard.SetText(NameserverFormatter.FormatRows(result.Rows));
         }
     }
 }

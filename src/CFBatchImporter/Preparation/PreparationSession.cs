@@ -1,15 +1,46 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using CFBatchImporter.State;
+using CloudflareZoneImporter.Bind;
 namespace CFBatchImporter.Preparation
 {
-    internal enum PreparationStage
+    internal sealed class PreparationSession
     {
-        Empty,
-        Analyzing,
-        NewInvalid,
-        NewReady,
-        ExistingInvalid,
-        ExistingReady,
-        Preparing,
-        Invalidated,
-        Prepared
+        private const int MaximumZoneFiles = 100;
+        private const int MaximumZoneBytes = 262144;
+        private const string BatchSizeMessage = "Il batch contiene troppe zone. CFBatchImporter supporta un massimo di 100 file .zone per singolo batch. Suddividere le zone in più cartelle contenenti al massimo 100 file ciascuna e ripetere la preparazione.";
+        public const string NewPreparationInstruction = "Selezionare Nuova preparazione per abbandonare la sessione corrente, verificare manualmente la cartella e usare Apri cartella per iniziare una nuova sessione.";
+        private const string DriftMessage = "La cartella è stata modificata durante la preparazione, oppure non è più verificabile. Uno o più file .zone o il file di stato sono stati aggiunti, rimossi, rinominati, sostituiti, modificati o non sono leggibili. Il batch non è stato preparato; il JSON non è stato creato o modificato dall'applicazione. ";
+        private string initialStateHash;
+        private bool existing;
+        public string Folder { get; private set; }
+        public string StatePath { get { return Path.Combine(Folder, "CFBatchImporter.state.json"); } }
+        public PreparationStage Stage { get; private set; }
+        public string Message { get; private set; }
+        public System.Collections.ObjectModel.ReadOnlyCollection<ZoneSnapshot> Zones { get; private set; }
+        public bool CanPrepare { get { return Stage == PreparationStage.NewReady || Stage == PreparationStage.ExistingReady; } }
+        private PreparationSession(string folder) { Folder = Path.GetFullPath(folder); Stage = PreparationStage.Analyzing; Zones = new List<ZoneSnapshot>().AsReadOnly(); }
+        public static PreparationSession Open(string folder, System.Threading.CancellationToken cancellationToken) { var s=new PreparationSession(folder); try { s.Analyze(cancellationToken); } catch(Exception ex) when(IsFileError(ex)) { s.FailInitial("Impossibile leggere in sicurezza la cartella o il file di stato."); } return s; }
+        public static StateDocument LoadValidatedExisting(string statePath,System.Threading.CancellationToken cancellationToken){string path=Path.GetFullPath(statePath);if(!string.Equals(Path.GetFileName(path),"CFBatchImporter.state.json",StringComparison.OrdinalIgnoreCase)) throw new StateValidationException("Percorso del file di stato non valido.");byte[] stateBytes=File.ReadAllBytes(path);try{var state=StateDocument.Read(stateBytes);if(state.Zones.Count==0||state.Zones.Count>MaximumZoneFiles)throw new StateValidationException("Il batch deve contenere da 1 a 100 zone.");var s=new PreparationSession(Path.GetDirectoryName(path));s.RequireSameFiles(state.Zones.Select(z=>z.FileName));s.Analyze(cancellationToken,stateBytes,state);if(s.Stage!=PreparationStage.ExistingReady)throw new StateValidationException("JSON o workset locale non coerenti. Ripetere la preparazione locale.");var locks=s.AcquireVerifiedFiles(cancellationToken);try{ return state; } finally{foreach(var l in locks)l.Dispose();}}finally{StateFile.Clear(stateBytes);}}
+        private void Analyze(System.Threading.CancellationToken cancellationToken,byte[] existingBytes=null,StateDocument validatedState=null) { existing = existingBytes!=null||StateFile.Exists(StatePath); var files=EnumerateFiles(); if(files.Length>MaximumZoneFiles){FailInitial(BatchSizeMessage);return;} if(files.Length==0){FailInitial("La cartella selezionata non contiene file .zone da elaborare.");return;} byte[] stateBytes=existingBytes ?? (existing ? File.ReadAllBytes(StatePath) : null); var captured=new List<CapturedFile>(); try { if(existing)initialStateHash=StateFile.Hash(stateBytes); foreach(var name in files){cancellationToken.ThrowIfCancellationRequested();var c=new CapturedFile{Name=name};captured.Add(c);try{using(var f=new FileStream(Path.Combine(Folder,name),FileMode.Open,FileAccess.Read,FileShare.Read)){c.Bytes=ReadSnapshot(f,out c.Size);}if(c.Bytes==null||c.Bytes.Length>MaximumZoneBytes){c.Error="Dimensione rilevata: "+c.Size+" byte. Il file supera il limite massimo di "+MaximumZoneBytes+" byte (256 KiB) previsto per l'importazione Cloudflare.";StateFile.Clear(c.Bytes);c.Bytes=null;}else{c.Size=c.Bytes.Length;c.Hash=StateFile.Hash(c.Bytes);}}catch(Exception ex)when(IsFileError(ex)){c.Error="File non leggibile.";}} var issues=new List<string>();StateDocument state=null;if(existing){try{state=validatedState ?? StateDocument.Read(stateBytes);}catch(StateValidationException ex){issues.Add(ex.Message);}if(state!=null&&state.Zones.Count>MaximumZoneFiles){FailInitial(BatchSizeMessage);return;}}var reader=new ExportBindPreviewReader();foreach(var f in captured){cancellationToken.ThrowIfCancellationRequested();if(f.Bytes!=null){try{f.Preview=reader.Read(f.Bytes);}catch(BindPreviewException ex){f.Error="Preview BIND non disponibile"+(ex.SourceLineNumber.HasValue?" (riga "+ex.SourceLineNumber.Value+")":"")+": "+ex.SafeReason;}finally{StateFile.Clear(f.Bytes);f.Bytes=null;}}} foreach(var group in captured.Where(f=>f.Preview!=null).GroupBy(f=>f.Preview.ZoneName,StringComparer.OrdinalIgnoreCase)) if(group.Count()>1)foreach(var item in group)item.Error="Dominio duplicato nel workset."; var zones=new List<ZoneSnapshot>();foreach(var file in captured){var priorZone=state==null?null:state.Zones.FirstOrDefault(z=>string.Equals(z.FileName,file.Name,StringComparison.Ordinal));if(state!=null&&(priorZone==null||priorZone.Sha256!=file.Hash||priorZone.Size!=file.Size||file.Preview==null||priorZone.Domain!=file.Preview.ZoneName))file.Error=file.Error ?? "File, dominio, dimensione o SHA-256 non coerenti con il JSON.";if(file.Error!=null)issues.Add(file.Name+": "+file.Error);zones.Add(new ZoneSnapshot(file.Name,file.Size,file.Hash,file.Preview,file.Error ?? "OK",priorZone==null?"":priorZone.Status));}
+Zones=zones.AsReadOnly();if(state!=null&&!new HashSet<string>(files,StringComparer.Ordinal).SetEquals(state.Zones.Select(z=>z.FileName)))issues.Add("L'insieme dei file .zone non coincide con il JSON.");if(issues.Count!=0){FailInitial(string.Join(Environment.NewLine,issues));return;}Stage=existing?PreparationStage.ExistingReady:PreparationStage.NewReady;Message=existing?"Lavoro esistente validato. Gli stati persistenti sono conservati. Prepara batch eseguirà la verifica finale.":"Cartella analizzata: tutti i file sono validi. Batch NON ancora preparato; nessun JSON creato. Consultare le anteprime, poi selezionare Prepara batch.";}finally{foreach(var c in captured){StateFile.Clear(c.Bytes);c.Bytes=null;}if(existingBytes==null)StateFile.Clear(stateBytes);}}
+        internal static byte[] ReadSnapshot(Stream stream,out long size) { size=stream.Length; if(size>MaximumZoneBytes)return null; var data=new byte[checked((int)size)]; try{var read=0;while(read<data.Length){var r=stream.Read(data,read,data.Length-read);if(r==0)throw new IOException();read+=r;}if(stream.ReadByte()!=-1||stream.Length!=size)throw new IOException();return data;}catch{StateFile.Clear(data);throw;} }
+        public string Prepare() { if(!CanPrepare)return null; Stage=PreparationStage.Preparing; List<FileStream> locks=null;try{locks=AcquireVerifiedFiles(System.Threading.CancellationToken.None);if(!existing){ try{StateFile.CreateNew(StatePath,StateDocument.Create(Zones));}catch(Exception ex)when(IsFileError(ex)){Stage=PreparationStage.Invalidated;Message="Impossibile pubblicare il nuovo file di stato completo. Nessun JSON esistente è stato sovrascritto. "+NewPreparationInstruction;return null;}}Stage=PreparationStage.Prepared;Message="Preparazione locale completata.";return StatePath;}catch(Exception ex)when(IsFileError(ex)){Stage=PreparationStage.Invalidated;Message=DriftMessage+NewPreparationInstruction;return null;}finally{if(locks!=null)foreach(var f in locks)f.Dispose();}}
+        private List<FileStream> AcquireVerifiedFiles(System.Threading.CancellationToken cancellationToken) { var locks=new List<FileStream>();try{RequireSameFiles();foreach(var z in Zones){cancellationToken.ThrowIfCancellationRequested();var f=new FileStream(Path.Combine(Folder,z.FileName),FileMode.Open,FileAccess.Read,FileShare.Read);locks.Add(f);if(StateFile.Hash(f)!=z.Sha256)throw new IOException();}if(existing){var s=new FileStream(StatePath,FileMode.Open,FileAccess.Read,FileShare.Read);locks.Add(s);if(StateFile.Hash(s)!=initialStateHash)throw new IOException();}else if(StateFile.Exists(StatePath))throw new IOException();RequireSameFiles();return locks;}catch{foreach(var l in locks)l.Dispose();throw;} }
+        private string[] EnumerateFiles() { return EnumerateZoneFiles(Folder); }
+        internal static string[] EnumerateZoneFiles(string folder) { return Directory.GetFiles(folder,"*",SearchOption.TopDirectoryOnly).Where(p=>string.Equals(Path.GetExtension(p),".zone",StringComparison.OrdinalIgnoreCase)).Select(Path.GetFileName).OrderBy(p=>p,StringComparer.Ordinal).ToArray(); }
+        private void RequireSameFiles(IEnumerable<string> expected=null) { var actual=new HashSet<string>(EnumerateFiles(),StringComparer.Ordinal);if(!actual.SetEquals(expected ?? Zones.Select(z=>z.FileName)))throw new IOException(); }
+        private void FailInitial(string reason) { Stage=existing?PreparationStage.ExistingInvalid:PreparationStage.NewInvalid;Message=reason+Environment.NewLine+"Preparazione bloccata; nessun JSON creato o modificato. "+NewPreparationInstruction; }
+        private static bool IsFileError(Exception ex) { return ex is IOException||ex is UnauthorizedAccessException||ex is System.Security.SecurityException; }
+        private sealed class CapturedFile { public string Name; public byte[] Bytes; public long Size; public string Hash; public ExportBindPreviewResult Preview; public string Error; }
+    }
+    internal sealed class ZoneSnapshot
+    {
+        public string FileName { get; private set; } public long Size { get; private set; } public string Sha256 { get; private set; } public string Domain { get; private set; }
+        public System.Collections.ObjectModel.ReadOnlyCollection<BindPreviewRecord> Records { get; private set; } public string Analysis { get; private set; } public string Status { get; private set; }
+        public bool HasPreview { get { return Records!=null; } }
+        public ZoneSnapshot(string file,long size,string hash,ExportBindPreviewResult preview,string analysis,string status) { FileName=file;Size=size;Sha256=hash;Domain=preview==null?null:preview.ZoneName;Records=preview==null?null:Array.AsReadOnly(preview.Records.ToArray());Analysis=analysis;Status=status; }
     }
 }

@@ -1,5 +1,6 @@
 namespace CFBatchImporter.Results;
 
+using CFBatchImporter.Preparation;
 using CFBatchImporter.State;
 using System;
 using System.Collections.Generic;
@@ -44,7 +45,7 @@ internal sealed class NameserverResult
     public static NameserverResult Read(string statePath)
     {
         var document = StateFile.ReadDocument(statePath);
-        if (document.Zones.Count is < 1 or > 100)
+        if (document.Zones.Count is < 1 or > PreparationSession.MaximumZoneFiles)
             throw new StateValidationException("Il batch deve contenere da 1 a 100 zone.");
         return new NameserverResult(document.Zones);
     }

@@ -14,6 +14,7 @@ using System.Xml;
 using System.Xml.Linq;
 using CFBatchImporter.Execution;
 using CFBatchImporter.Models;
+using CFBatchImporter.Preparation;
 
 namespace CFBatchImporter.Cloudflare
 {
@@ -553,7 +554,7 @@ namespace CFBatchImporter.Cloudflare
             string zoneId,
             VerifiedZonePayload payload)
         {
-            if (!IsSafeZoneId(zoneId) || payload == null || payload.Bytes.Length > 262144)
+            if (!IsSafeZoneId(zoneId) || payload == null || payload.Bytes.Length > PreparationSession.MaximumZoneBytes)
             {
                 throw new ArgumentException();
             }

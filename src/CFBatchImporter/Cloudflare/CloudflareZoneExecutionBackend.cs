@@ -31,13 +31,13 @@ namespace CFBatchImporter.Cloudflare
         {
             if (!Context.IsValid || accountId != context.AccountId) return CreateZoneOutcome.Rejected(new RemoteFailure(RemoteFailureKind.SessionChanged, null, null));
             try { return CreateZoneOutcome.Created(await client.CreateZoneAsync(context.AccountId, domain).ConfigureAwait(false)); }
-            catch (System.Exception error) { var failure = ClassifyAndClearInvalidAuthentication(error); return CreateZoneOutcome.Rejected(failure); }
+            catch (System.Exception error) { return CreateZoneOutcome.Rejected(ClassifyAndClearInvalidAuthentication(error)); }
         }
         public async System.Threading.Tasks.Task<ImportZoneOutcome> ImportBindAsync(string createdZoneId, VerifiedZonePayload payload)
         {
             if (!Context.IsValid) return ImportZoneOutcome.Rejected(new RemoteFailure(RemoteFailureKind.SessionChanged, null, null));
             try { await client.ImportBindAsync(createdZoneId, payload).ConfigureAwait(false); return ImportZoneOutcome.Imported(); }
-            catch (System.Exception error) { var failure = ClassifyAndClearInvalidAuthentication(error); return ImportZoneOutcome.Rejected(failure); }
+            catch (System.Exception error) { return ImportZoneOutcome.Rejected(ClassifyAndClearInvalidAuthentication(error)); }
         }
         private RemoteFailure ClassifyAndClearInvalidAuthentication(System.Exception exception)
         {

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using CFBatchImporter.Execution;
 using CFBatchImporter.Preparation;
 using CFBatchImporter.State;
-using PreparationSession = CFBatchImporter.Preparation.PreparationSession;
 
 namespace CFBatchImporter.Cloudflare
 {
